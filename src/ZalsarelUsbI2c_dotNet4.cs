@@ -90,6 +90,11 @@ namespace MCP2221
     {
         private unsafe DevSettings* Settings_UM;
 
+        public unsafe DevSettings_M(uint vid, uint pid)
+        {
+            Settings_UM = Module1.CreateDevSettings(vid, pid);
+        }
+
         private unsafe void ReleaseUnmanaged()
         {
             DevSettings* t;
