@@ -111,9 +111,9 @@ namespace MCP2221
 
         public unsafe int SetSerialNumber(string serialNumberToSet)
         {
-            // StringToHGlobalAuto gives UTF-16 on Windows, which matches the char* the native call
-            // takes.
-            var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAuto(serialNumberToSet);
+            // StringToHGlobalUni gives UTF-16 on every platform, which matches the char* the native
+            // call takes.
+            var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(serialNumberToSet);
             var ptr = (char*)(void*)intPtr;
             return Module1.ij(ptr);
         }
@@ -190,15 +190,15 @@ namespace MCP2221
 
         public unsafe int SetUsbStringManufacturer(string newString)
         {
-            // The string is marshalled as wide characters, the same way as the serial number.
-            var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAuto(newString);
+            // The string is marshalled as UTF-16, the same way as the serial number.
+            var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(newString);
             var ptr = (char*)(void*)intPtr;
             return Module1.ie(ptr);
         }
 
         public unsafe int SetUsbStringDescriptor(string newString)
         {
-            var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAuto(newString);
+            var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(newString);
             var ptr = (char*)(void*)intPtr;
             return Module1.ih(ptr);
         }
