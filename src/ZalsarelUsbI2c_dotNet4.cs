@@ -19,6 +19,7 @@ namespace MCP2221
             else
             {
                 result = Module1.ex(t, 1);
+                Functions_UM = null;
             }
         }
 
@@ -106,6 +107,7 @@ namespace MCP2221
             else
             {
                 result = Module1.ey(t, 1);
+                Settings_UM = null;
             }
         }
 
@@ -115,7 +117,9 @@ namespace MCP2221
             // call takes.
             var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(serialNumberToSet);
             var ptr = (char*)(void*)intPtr;
-            return Module1.ij(ptr);
+            var result = Module1.ij(ptr);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+            return result;
         }
 
         public int GetSerialNumberEnumerationEnable()
@@ -193,14 +197,18 @@ namespace MCP2221
             // The string is marshalled as UTF-16, the same way as the serial number.
             var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(newString);
             var ptr = (char*)(void*)intPtr;
-            return Module1.ie(ptr);
+            var result = Module1.ie(ptr);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+            return result;
         }
 
         public unsafe int SetUsbStringDescriptor(string newString)
         {
             var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(newString);
             var ptr = (char*)(void*)intPtr;
-            return Module1.ih(ptr);
+            var result = Module1.ih(ptr);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+            return result;
         }
 
         public int GetFlashProtectionState()
@@ -415,6 +423,7 @@ namespace MCP2221
             else
             {
                 result = Module1.ez(t, 1);
+                DevManagement_UM = null;
             }
         }
 
@@ -505,12 +514,11 @@ namespace MCP2221
 
         private void ReleaseUnmanaged()
         {
+            Functions.Dispose();
+            Settings.Dispose();
+            Management.Dispose();
         }
 
-        /// <summary>
-        /// The release routine for this class is empty. Functions, Settings and Management are each
-        /// IDisposable on their own and are not disposed from here.
-        /// </summary>
         protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
                                        bool disposing)
         {

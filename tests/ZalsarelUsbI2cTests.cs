@@ -89,6 +89,8 @@ public class ZalsarelUsbI2cTests
         Assert.Equal(new[] { 1, 0, 1, 0, 1 }, chip.Flash.InitialValues);
         Assert.Equal(0, chip.Ram.PowerSource);
         Assert.Equal(chip.Firmware, settings.GetFirmwareVersion());
+        settings.Dispose();
+        settings.Dispose();
     }
 
     [Fact]
