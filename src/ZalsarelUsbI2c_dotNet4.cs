@@ -10,15 +10,9 @@ namespace MCP2221
         /// </summary>
         private unsafe void ReleaseUnmanaged()
         {
-            DevFunctions* t;
-            void* result;
-            if ((t = Functions_UM) == null)
+            if (Functions_UM != null)
             {
-                result = null;
-            }
-            else
-            {
-                result = Module1.ex(t, 1);
+                Module1.ex(Functions_UM, 1);
                 Functions_UM = null;
             }
         }
@@ -98,15 +92,9 @@ namespace MCP2221
 
         private unsafe void ReleaseUnmanaged()
         {
-            DevSettings* t;
-            void* result;
-            if ((t = Settings_UM) == null)
+            if (Settings_UM != null)
             {
-                result = null;
-            }
-            else
-            {
-                result = Module1.ey(t, 1);
+                Module1.ey(Settings_UM, 1);
                 Settings_UM = null;
             }
         }
@@ -414,15 +402,9 @@ namespace MCP2221
 
         private unsafe void ReleaseUnmanaged()
         {
-            DevManagement* t;
-            void* result;
-            if ((t = DevManagement_UM) == null)
+            if (DevManagement_UM != null)
             {
-                result = null;
-            }
-            else
-            {
-                result = Module1.ez(t, 1);
+                Module1.ez(DevManagement_UM, 1);
                 DevManagement_UM = null;
             }
         }
