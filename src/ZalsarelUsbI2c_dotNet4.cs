@@ -19,18 +19,14 @@ namespace MCP2221
 
         public unsafe int EnterAccessPassword(string accessPassword)
         {
-            var num2 = -1;
-            int result;
             // The password goes to the native call as a null-terminated ANSI byte string, so
             // characters outside the current code page are not passed through unchanged.
             var intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(accessPassword);
             var ptr = (sbyte*)(void*)intPtr;
-            num2 = Module1.hh(ptr);
+            var result = Module1.hh(ptr);
             // The unmanaged copy is freed as soon as the native call returns, so the native side
             // must not keep the pointer after the call.
-            System.IntPtr handle = new System.IntPtr((void*)ptr);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(handle);
-            result = num2;
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             return result;
         }
 
@@ -226,8 +222,7 @@ namespace MCP2221
                 result = Module1.iq(ptr);
                 // The ANSI copy is freed right after the call, in the same way as in
                 // EnterAccessPassword.
-                System.IntPtr handle = new System.IntPtr((void*)ptr);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(handle);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             }
             else
             {
@@ -354,14 +349,12 @@ namespace MCP2221
 
         public unsafe string GetFirmwareVersion()
         {
-            string result = null;
             // The native call fills this buffer, and it is then read back as a null-terminated
             // 8-bit string in the default ANSI code page. A buffer without a terminator would read
             // past its end.
             var ptr = (sbyte*)Module1.jx(3u);
             Module1.hr(ptr);
-            result = new string(ptr);
-            return result;
+            return new string(ptr);
         }
 
         /// <summary>
@@ -370,8 +363,7 @@ namespace MCP2221
         /// </summary>
         private unsafe string UCharArrayToString(byte* tmp, int length)
         {
-            string result = null;
-            result = "";
+            var result = "";
             for (var i = 0; i < length; i++)
             {
                 result += tmp[i];
